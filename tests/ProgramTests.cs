@@ -41,8 +41,9 @@ namespace DetectActiveGraphicsCardMOHAA.Tests
 
             public void WriteFix(string text)
             {
-                Directory.CreateDirectory(Path.Combine(Game, "utilities", "intel_graphics_opengl_fix"));
-                File.WriteAllText(Path.Combine(Game, "utilities", "intel_graphics_opengl_fix", "opengl32.dll"), text);
+                string folder = Path.Combine(Game, "utilities", "intel_graphics_opengl_fix");
+                Directory.CreateDirectory(folder);
+                File.WriteAllText(Path.Combine(folder, "opengl32.dll"), text);
             }
 
             // The game stand-in, with the fix in its utilities folder.
