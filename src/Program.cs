@@ -231,24 +231,26 @@ namespace DetectActiveGraphicsCardMOHAA
 
         private static void getGraphicsCard()
         {
-            ManagementObjectSearcher query = new ManagementObjectSearcher(@"SELECT * FROM Win32_VideoController");
-
-            foreach (ManagementObject mo in query.Get())
+            using (ManagementObjectSearcher query = new ManagementObjectSearcher(@"SELECT * FROM Win32_VideoController"))
+            using (ManagementObjectCollection results = query.Get())
             {
-                // A controller with a non-null CurrentBitsPerPixel is taken as the active one; if
-                // several qualify the last one wins, and if none does primaryGraphicsCard stays
-                // null.
-                PropertyData CurrentBitsPerPixel = mo.Properties["CurrentBitsPerPixel"];
-                PropertyData Description = mo.Properties["Description"];
-
-                // Every controller is listed whether or not it is active, which is what the
-                // single-card count depends on.
-                graphicsCards.Add(Description.Value.ToString());
-
-                if (CurrentBitsPerPixel != null && Description != null)
+                foreach (ManagementObject mo in results)
                 {
-                    if (CurrentBitsPerPixel.Value != null)
-                        primaryGraphicsCard = Description.Value.ToString();
+                    // A controller with a non-null CurrentBitsPerPixel is taken as the active one; if
+                    // several qualify the last one wins, and if none does primaryGraphicsCard stays
+                    // null.
+                    PropertyData CurrentBitsPerPixel = mo.Properties["CurrentBitsPerPixel"];
+                    PropertyData Description = mo.Properties["Description"];
+
+                    // Every controller is listed whether or not it is active, which is what the
+                    // single-card count depends on; one with no description is listed as "".
+                    graphicsCards.Add(Convert.ToString(Description.Value));
+
+                    if (CurrentBitsPerPixel != null && Description != null)
+                    {
+                        if (CurrentBitsPerPixel.Value != null)
+                            primaryGraphicsCard = Convert.ToString(Description.Value);
+                    }
                 }
             }
         }

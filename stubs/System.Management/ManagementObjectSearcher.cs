@@ -9,7 +9,7 @@ using System.Linq;
 
 namespace System.Management
 {
-    public class ManagementObjectSearcher
+    public class ManagementObjectSearcher : ComponentModel.Component
     {
         private readonly string queryString;
 
