@@ -1,12 +1,8 @@
 using System;
 using System.Collections.Generic;
 using System.Management; // add System.Management reference!!
-using System.Management.Instrumentation;
-using System.Security.Permissions;
-using System.IO;
 using Microsoft.Win32;
 using System.Diagnostics;
-using System.Security;
 using DetectActiveGraphicsCardMOHAA.Classes.Helpers;
 
 namespace DetectActiveGraphicsCardMOHAA
