@@ -1,7 +1,6 @@
 using System;
 using System.Collections.Generic;
 using System.Management; // add System.Management reference!!
-using Microsoft.Win32;
 using System.Diagnostics;
 using DetectActiveGraphicsCardMOHAA.Classes.Helpers;
 
